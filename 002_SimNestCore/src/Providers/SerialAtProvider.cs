@@ -824,7 +824,7 @@ public sealed class SerialAtProvider : ProviderBase, IPortWaitable
             _log?.Warn("serial_at " + raw.Com + ": PDU 解码失败 / cannot decode PDU: " + ex.Message);
             return;
         }
-        if (decoded.Type != DecodedPduType.Deliver)
+        if (decoded.Type != PduType.Deliver)
         {
             _log?.Debug("serial_at " + raw.Com + ": 跳过非 DELIVER / skipping " + decoded.Type.ToString().ToLowerInvariant());
             return;
