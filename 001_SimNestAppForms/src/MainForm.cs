@@ -446,6 +446,9 @@ namespace SimNest.App.Forms
             // Stop is awaited before Start, so the new connection begins only after the old one
             // has stopped.
             await _agent.Hub.StopAsync().ConfigureAwait(true);
+            _agent.Hub.Options.HubUrl = _agent.Config.HubUrl;
+            _agent.Hub.Options.DeviceCode = _agent.Config.DeviceCode;
+            _agent.Hub.Options.DeviceToken = _agent.Config.DeviceToken ?? string.Empty;
             _agent.Hub.Start();
         }
 
@@ -1308,6 +1311,7 @@ namespace SimNest.App.Forms
             _store.Save(config);
             _logger.Level = config.ParsedLogLevel;
             AutoStart.Apply(config.StartWithWindows, _logger);
+            _agent.Rules.Start();
             AddEvent("info", "配置已保存 / settings saved");
             MessageBox.Show("已保存。Hub 会按新配置重连;换 provider 或串口参数请重启客户端。", "SimNest", MessageBoxButtons.OK, MessageBoxIcon.Information);
             // This call is not awaited. When the Hub is not configured, ReconnectAsync only shows

@@ -106,6 +106,9 @@ namespace SimNest.Core.Hub
             _backoffMs = options.ReconnectMinMs;
         }
 
+        /// <summary>The link settings; a reconnect reads them anew, so a saved token takes effect.</summary>
+        public HubOptions Options => _options;
+
         /// <summary>True once <c>hello_ok</c> arrived. False while reconnecting.</summary>
         public bool Connected => _ready && _transport != null;
 
