@@ -179,6 +179,9 @@ namespace SimNest.Core.Providers
                 cursor = reportedStart.Value;
             }
 
+            // 新短信也报给界面 / new texts are also raised for the UI's SMS list.
+            foreach (var sms in messages) RaiseSms(sms);
+
             // When nothing new arrived and StartID is not larger, the returned cursor equals
             // since.
             return new InboxPage(messages, cursor);

@@ -37,6 +37,7 @@ namespace SimNest.Core.State
         /// </summary>
         private bool _dirty;
         private readonly object _gate = new object();
+        private readonly object _saveGate = new object();
         private readonly List<SmsMessage> _pending = new List<SmsMessage>();
         /// <summary>
         /// Acknowledged references oldest first, so trimming can drop the oldest; _ackedSet holds
@@ -127,39 +128,44 @@ namespace SimNest.Core.State
         /// </summary>
         public void Save()
         {
-            StoredState stored;
-            lock (_gate)
+            // One writer at a time, each with its own fresh snapshot: two saves at once (the
+            // poller's flush and an ack) would share the temp file and an older snapshot could win.
+            lock (_saveGate)
             {
-                // The lists are copied under the lock so that serialising and writing do not block
-                // Enqueue and Ack.
-                stored = new StoredState
+                StoredState stored;
+                lock (_gate)
                 {
-                    Version = Version,
-                    UpdatedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
-                    InboxCursor = Cursor,
-                    AckedRefs = new List<string>(_ackedRefs),
-                    Pending = new List<SmsMessage>(_pending),
-                };
-                // Cleared before the write, so a change made during the write marks the state
-                // dirty again and is saved on the next flush.
-                _dirty = false;
-            }
+                    // The lists are copied under the lock so that serialising and writing do not block
+                    // Enqueue and Ack.
+                    stored = new StoredState
+                    {
+                        Version = Version,
+                        UpdatedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
+                        InboxCursor = Cursor,
+                        AckedRefs = new List<string>(_ackedRefs),
+                        Pending = new List<SmsMessage>(_pending),
+                    };
+                    // Cleared before the write, so a change made during the write marks the state
+                    // dirty again and is saved on the next flush.
+                    _dirty = false;
+                }
 
-            var tmp = _path + ".tmp";
-            try
-            {
-                var dir = Path.GetDirectoryName(_path);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(tmp, JsonSerializer.Serialize(stored, JsonOptions), Encoding.UTF8);
-                // File.Move cannot overwrite here, so the old file is deleted first and the
-                // finished temporary file then takes its place.
-                if (File.Exists(_path)) File.Delete(_path);
-                File.Move(tmp, _path);
-            }
-            catch (Exception e)
-            {
-                // 盘写不了也不能让监听挂掉 / A failed write must not kill the loops.
-                _log?.Error("state: 写盘失败 / write failed: " + e.Message);
+                var tmp = _path + ".tmp";
+                try
+                {
+                    var dir = Path.GetDirectoryName(_path);
+                    if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+                    File.WriteAllText(tmp, JsonSerializer.Serialize(stored, JsonOptions), Encoding.UTF8);
+                    // File.Move cannot overwrite here, so the old file is deleted first and the
+                    // finished temporary file then takes its place.
+                    if (File.Exists(_path)) File.Delete(_path);
+                    File.Move(tmp, _path);
+                }
+                catch (Exception e)
+                {
+                    // 盘写不了也不能让监听挂掉 / A failed write must not kill the loops.
+                    _log?.Error("state: 写盘失败 / write failed: " + e.Message);
+                }
             }
         }
 
