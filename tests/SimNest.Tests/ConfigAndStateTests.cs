@@ -82,7 +82,7 @@ public sealed class ConfigAndStateTests : IDisposable
     /// <summary>Reversible, visibly different transform standing in for DPAPI.</summary>
     private sealed class TestProtector : IDataProtector
     {
-        public string Protect(string plaintext) => "p1:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(plaintext));
-        public string Unprotect(string ciphertext) => Encoding.UTF8.GetString(Convert.FromBase64String(ciphertext.Substring(3)));
+        public string Protect(string plaintext) => "p1:" + Convert.ToHexString(Encoding.UTF8.GetBytes(plaintext));
+        public string Unprotect(string ciphertext) => Encoding.UTF8.GetString(Convert.FromHexString(ciphertext.Substring(3)));
     }
 }

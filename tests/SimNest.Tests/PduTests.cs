@@ -13,21 +13,25 @@ public class PduTests
 {
     [Theory]
     // GSM 7-bit with an escaped extension character, numeric sender and an SMSC in front.
-    [InlineData("+8613800138000", false, "Hi @£ {x} €5", SmsEncoding.Gsm7, "+8613800200500", 480, 0, 0, 0, 0)]
+    [InlineData("+8613800138000", false, "Hi @£ {x} €5", SmsEncoding.Gsm7, "+8613800200500", 480, 0, 0, 0, 0, null)]
     // UCS-2 body in a western time zone.
-    [InlineData("10086", false, "你好，世界", SmsEncoding.Ucs2, null, -300, 0, 0, 0, 0)]
+    [InlineData("10086", false, "你好，世界", SmsEncoding.Ucs2, null, -300, 0, 0, 0, 0, null)]
     // Alphanumeric sender (TOA 0xD0, length in semi-octets).
-    [InlineData("SimNest", true, "code 1234", SmsEncoding.Gsm7, null, 480, 0, 0, 0, 0)]
-    // 8-bit concatenation header ahead of GSM 7-bit text (one fill bit).
-    [InlineData("10086", false, "part two [ok]", SmsEncoding.Gsm7, null, 480, 0x2A, 3, 2, 8)]
+    [InlineData("SimNest", true, "code 1234", SmsEncoding.Gsm7, null, 480, 0, 0, 0, 0, null)]
+    // 8-bit concatenation header ahead of GSM 7-bit text: UDL 22 septets (7 for the header), one
+    // fill bit, then the packed text (computed independently per 3GPP 23.040).
+    [InlineData("10086", false, "part two [ok]", SmsEncoding.Gsm7, null, 480, 0x2A, 3, 2, 8,
+        "160500032A0302E061391D44BFBF411BDE7BBDF101")]
     // 16-bit concatenation header ahead of UCS-2 text.
-    [InlineData("10086", false, "第三段", SmsEncoding.Ucs2, null, 480, 0x1234, 3, 3, 16)]
+    [InlineData("10086", false, "第三段", SmsEncoding.Ucs2, null, 480, 0x1234, 3, 3, 16, null)]
     public void DeliverRoundTripsThroughDecode(string sender, bool alpha, string body, SmsEncoding encoding,
-        string? smsc, int offsetMinutes, int reference, int total, int sequence, int bits)
+        string? smsc, int offsetMinutes, int reference, int total, int sequence, int bits, string? userData)
     {
         var date = new DateTime(2025, 3, 4, 5, 6, 7, DateTimeKind.Utc);
         var concat = bits == 0 ? null : new ConcatInfo(reference, total, sequence, bits);
         var hex = PduCodec.EncodeDeliver(sender, alpha, body, null, smsc!, date, offsetMinutes, concat!);
+
+        if (userData != null) Assert.EndsWith(userData, hex);
 
         var pdu = PduCodec.DecodeDeliver(hex);
 
