@@ -50,17 +50,17 @@ namespace SimNest.App.Windows
                 {
                     foreach (var id in usb?.GetSubKeyNames() ?? new string[0])
                     {
-                        using (var device = usb!.OpenSubKey(id))
+                        using (var device = usb.OpenSubKey(id))
                         {
                             foreach (var instance in device?.GetSubKeyNames() ?? new string[0])
                             {
-                                using (var key = device!.OpenSubKey(instance))
+                                using (var key = device.OpenSubKey(instance))
                                 using (var parameters = key?.OpenSubKey("Device Parameters"))
                                 {
                                     if (!(parameters?.GetValue("PortName") is string port)) continue;
                                     found[port] = new SerialPortInfo
                                     {
-                                        FriendlyName = key!.GetValue("FriendlyName") as string,
+                                        FriendlyName = key.GetValue("FriendlyName") as string,
                                         Manufacturer = key.GetValue("Mfg") as string,
                                         VendorId = Part(id, "VID_"),
                                         ProductId = Part(id, "PID_"),
@@ -81,7 +81,7 @@ namespace SimNest.App.Windows
             return found;
         }
 
-        private static string? Part(string id, string prefix)
+        private static string Part(string id, string prefix)
         {
             var at = id.IndexOf(prefix, StringComparison.OrdinalIgnoreCase);
             return at < 0 ? null : id.Substring(at + prefix.Length, Math.Min(4, id.Length - at - prefix.Length));
@@ -90,7 +90,7 @@ namespace SimNest.App.Windows
         private sealed class SystemSerialPort : ISerialPort
         {
             private readonly SerialPort _port;
-            private Thread? _reader;
+            private Thread _reader;
             private volatile bool _closing;
 
             public SystemSerialPort(string name, int baudRate)
@@ -98,9 +98,9 @@ namespace SimNest.App.Windows
                 _port = new SerialPort(name, baudRate) { ReadTimeout = 200, WriteTimeout = 5000 };
             }
 
-            public event EventHandler<byte[]>? DataReceived;
-            public event EventHandler<Exception>? ErrorOccurred;
-            public event EventHandler? Closed;
+            public event EventHandler<byte[]> DataReceived;
+            public event EventHandler<Exception> ErrorOccurred;
+            public event EventHandler Closed;
 
             public string Name => _port.PortName;
 
