@@ -1,10 +1,12 @@
 /*
  * Persistence rules: ConfigStore round-trips the settings with the device token on disk only in
  * protected form, and AgentState queues, acknowledges, forgets the oldest acknowledged references
- * and reloads its queue and cursor from its file.
+ * and reloads its queue and cursor from its file, and NumbersStore keeps what concurrent callers
+ * remember and never writes over a file it could not read.
  */
 using System.Text;
 using SimNest.Core.Config;
+using SimNest.Core.Numbers;
 using SimNest.Core.Providers;
 using SimNest.Core.State;
 using Xunit;
@@ -75,6 +77,24 @@ public sealed class ConfigAndStateTests : IDisposable
 
         Assert.Equal(1, state.Enqueue(new[] { Sms("r1"), Sms("r2"), Sms("r3") }));
         Assert.Equal("r1", state.Pending.Single().Ref);
+    }
+
+    [Fact]
+    public void NumbersStoreKeepsConcurrentEntriesAndLeavesAnUnreadableFile()
+    {
+        var store = new NumbersStore(Path.Combine(_dir, "numbers.json"));
+        var writers = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+        {
+            for (var i = 0; i < 25; i++) store.Remember("+86138000" + t + i.ToString("00"), "COM" + (t + 1), 1);
+        })).ToList();
+        writers.ForEach(w => w.Start());
+        writers.ForEach(w => w.Join());
+        Assert.Equal(100, store.All().Count);
+
+        var bad = Path.Combine(_dir, "bad.json");
+        File.WriteAllText(bad, "{ not json");
+        new NumbersStore(bad).Remember("+8613800000001", "COM1", 1);
+        Assert.Equal("{ not json", File.ReadAllText(bad));
     }
 
     private static SmsMessage Sms(string reference) => new() { Ref = reference, Com = "COM1", Body = "body " + reference };

@@ -122,6 +122,9 @@ public sealed class HubJobTests : IAsyncLifetime
         Assert.Equal(new[] { "COM1", "COM2", "COM3" }, ports.Select(p => p.Com));
         Assert.All(ports, p => Assert.Equal(("online", 1), (p.Status, p.Slot)));
         Assert.Equal(("Smart", "PH", 21), (ports[0].Carrier, ports[0].Country, ports[0].Signal));
+        Assert.False(DangdangmaoApiProvider.IsOnlineState("disconnected") || DangdangmaoApiProvider.IsOnlineState("not ready"));
+        // The client has sent requests now; another provider can still share it.
+        using (new DangdangmaoApiProvider(new DangdangmaoOptions(), http)) { }
 
         // The cursor starts at the newest id: what was there before is not read.
         var oldId = _vendor.AddIncomingSms("COM1", "+639990000001", "old");

@@ -223,6 +223,9 @@ public sealed class ModemJobTests : IDisposable
 
         Assert.Equal(("COM101", "*100#", 0, 72), (reply.Com, reply.Code, reply.Status, reply.Dcs));
         Assert.Equal("余额 " + balance + " 元 / balance", reply.Text);
+        // Cell-broadcast language groups: 0x08 is Portuguese in GSM 7-bit, 0x11 UCS-2 behind a language prefix.
+        Assert.Equal("Saldo", SerialAtProvider.DecodeCusd("+CUSD: 0,\"D3309BFC06\",8").Text);
+        Assert.EndsWith("余额", SerialAtProvider.DecodeCusd("+CUSD: 0,\"65374F59989D\",17").Text);
     }
 
     [Fact]

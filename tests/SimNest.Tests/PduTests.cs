@@ -1,7 +1,8 @@
 /*
  * PDU rules: a SMS-DELIVER built by PduCodec.EncodeDeliver decodes back to the same sender, body,
- * alphabet, timestamp and concatenation header, and PlanSegments splits bodies at the 160/153
- * GSM 7-bit and 70/67 UCS-2 limits.
+ * alphabet, timestamp and concatenation header, PlanSegments splits bodies at the 160/153
+ * GSM 7-bit and 70/67 UCS-2 limits, and BuildSubmitPdus keeps each segment's user data within 140
+ * octets with either concatenation header.
  */
 using System.Linq;
 using SimNest.Core.Pdu;
@@ -73,5 +74,20 @@ public class PduTests
         Assert.Equal(encoding, plan.Encoding);
         Assert.Equal(unitsPerSegment, string.Join(",", plan.Segments.Select(s => s.Length / unit.Length)));
         Assert.Equal(body, string.Concat(plan.Segments));
+    }
+
+    [Theory]
+    [InlineData("a", 400, 8)]
+    [InlineData("a", 400, 16)]
+    [InlineData("中", 200, 16)]
+    public void SubmitSegmentsKeepTheUserDataWithinOneMessage(string unit, int count, int udhBits)
+    {
+        var body = string.Concat(Enumerable.Repeat(unit, count));
+
+        var pdus = PduCodec.BuildSubmitPdus("+8613800138000", body, 0x1234, false, udhBits);
+
+        // Before the user data: first octet, mr, the 13-digit address (9 octets), PID, DCS, VP, UDL.
+        Assert.All(pdus, p => Assert.InRange(p.TpLen - 15, 1, 140));
+        Assert.Equal(body, string.Concat(pdus.Select(p => p.Text)));
     }
 }

@@ -3,8 +3,8 @@
  * KumaoSimBank, LocalTaskRunner, ClientAgent) over the device stand-ins (stubs/SimNest.Stubs:
  * modems COM101/COM102 fed by bank channels 1/2, the bank on COM33) and the Hub stand-in: the SIM
  * bank (J11: handshake or not detected, positions, switch/next/reset, slot column, switch by
- * phone), the local rules (J12: restart on no signal up to the retry limit, rotation skipped by a
- * provider that cannot switch) and the Hub commands (J16: every cmd type answers cmd_result).
+ * phone), the local rules (J12: restart on no signal up to the retry limit, restart on no SMS once
+ * a limit, rotation skipped by a provider that cannot switch) and the Hub commands (J16: every cmd type answers cmd_result).
  */
 using System.Text.Json;
 using SimNest.Core.Agent;
@@ -138,6 +138,25 @@ public sealed class SimBankRulesHubTests : IDisposable
         var last = await rules.TickAsync(t0.AddSeconds(61 * 3), None);
         Assert.Empty(last.Restarted);
         Assert.Contains(last.Skipped, s => s.StartsWith("COM101", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public async Task NoSmsPortIsRestartedOncePerLimit()
+    {
+        using var provider = ProviderFactory.Create(Config(bank: false), _bench.Factory);
+        await provider.InitAsync(None);
+        Func<IReadOnlyList<PortSnapshot>, bool> healthy = ps => ps.Count == 2 && ps.All(p => p.Status == "online" && p.Signal != null);
+        await PortsAsync(provider, healthy);
+        _bench.InjectSms("COM101", "+8613900000001", "hello");
+        await PortsAsync(provider, ps => ps.Single(p => p.Com == "COM101").LastSmsAt != null);
+
+        var rules = new LocalTaskRunner(provider, new TaskRuleConfig { RestartOnNoSms = true, NoSmsHours = 1 });
+        var t0 = DateTime.UtcNow.AddHours(2);
+        Assert.Equal(new[] { "COM101", "COM102" }, (await rules.TickAsync(t0, None)).Restarted);
+        await PortsAsync(provider, ps => ps.All(p => p.StateText != "init"));
+        await PortsAsync(provider, healthy);
+        // COM101's last SMS is still two hours old, but the restart started a new hour for it.
+        Assert.Empty((await rules.TickAsync(t0.AddMinutes(1), None)).Restarted);
     }
 
     [Fact]

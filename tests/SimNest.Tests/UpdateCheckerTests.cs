@@ -1,6 +1,6 @@
 /*
  * UpdateChecker.IsNewer rules: numeric (not textual) comparison, an optional v prefix, a missing
- * part ranking lower, and anything unparseable never counting as an update.
+ * part counting as zero, and anything unparseable never counting as an update.
  */
 using SimNest.Core.Update;
 using Xunit;
@@ -14,6 +14,7 @@ public class UpdateCheckerTests
     [InlineData("1.10.0", "1.9.9", false)]
     [InlineData("1.2.0", "1.2.0", false)]
     [InlineData("v1.2", "V1.2.1", true)]
+    [InlineData("1.2", "1.2.0", false)]
     [InlineData("1.2.0", "latest", false)]
     [InlineData("", "1.0.0", false)]
     public void IsNewerComparesVersionsNumerically(string current, string candidate, bool newer)

@@ -140,11 +140,13 @@ namespace SimNest.Core.Agent
             {
                 var ports = await _provider.ListPortsAsync(ct).ConfigureAwait(false);
                 LastPorts = ports;
-                // Fingerprint and send time are stored before the hub call, whatever it returns,
-                // so the next regular tick treats this list as already reported.
-                _lastFingerprint = Fingerprint(ports);
-                _lastPortsSentAt = DateTime.UtcNow;
-                await _hub.SendPortsAsync(ports, ct).ConfigureAwait(false);
+                // Fingerprint and send time are stored only when the hub took the list, so the next
+                // regular tick treats it as reported; an unsent list is sent again by that tick.
+                if (await _hub.SendPortsAsync(ports, ct).ConfigureAwait(false))
+                {
+                    _lastFingerprint = Fingerprint(ports);
+                    _lastPortsSentAt = DateTime.UtcNow;
+                }
                 PortsUpdated?.Invoke(this, ports);
                 _log?.Info("ports: 全量上报 / full snapshot sent, " + ports.Count.ToString(CultureInfo.InvariantCulture) + " 个口");
                 return ports;

@@ -104,7 +104,7 @@ public static class AtErrors
         [30] = "无网络服务 / no network service",
         [31] = "网络超时 / network timeout",
         [100] = "未知错误 / unknown",
-        [132] = "业务未开通 / service option not subscribed",
+        [132] = "业务不支持 / service option not supported",
     };
 
     /// <summary>27 → "CMS 27: 目标号码停机 / destination out of service".</summary>

@@ -192,6 +192,13 @@ public sealed class AtSession : IDisposable
         var pending = new Pending(label, prefix, options.CollectRaw, options.WantPrompt);
         lock (_gate)
         {
+            // Checked again under the lock: a CloseAsync that ran Fail since the check above found
+            // no command to fail, so this one is refused here instead of waiting for its deadline.
+            if (_closed)
+            {
+                return Fault(new AtException("串口已关闭 / serial port closed", "SERIAL_CLOSED", label, AtErrorKind.Closed));
+            }
+
             // If another command holds the slot, the new one fails at once with AT_BUSY naming the
             // command in flight, and that pending command is left untouched.
             if (_pending != null)

@@ -206,11 +206,11 @@ namespace SimNest.Core.Config
             public string? LogLevel { get; set; }
             public string? UpdateUrl { get; set; }
             /// <summary>
-            /// A missing key reads as false, so a file without minimize_to_tray loads with
-            /// MinimizeToTray off, although AppConfig defaults it to true.
+            /// A missing key takes AppConfig's default: start_with_windows off, minimize_to_tray
+            /// on.
             /// </summary>
             public bool StartWithWindows { get; set; }
-            public bool MinimizeToTray { get; set; }
+            public bool MinimizeToTray { get; set; } = true;
             public string? Language { get; set; }
             public string? DataDir { get; set; }
             /// <summary>

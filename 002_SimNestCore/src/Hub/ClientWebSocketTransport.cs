@@ -74,16 +74,16 @@ namespace SimNest.Core.Hub
             }
         }
 
-        public Task CloseAsync(CancellationToken ct)
+        public async Task CloseAsync(CancellationToken ct)
         {
             try
             {
                 // A close is only sent from the Open state; otherwise the call completes at once.
+                // Awaited here, so a handshake that fails later is caught as well.
                 if (_ws.State == WebSocketState.Open)
-                    return _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", ct);
+                    await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", ct).ConfigureAwait(false);
             }
             catch (Exception) { /* best-effort close */ }
-            return Task.CompletedTask;
         }
 
         public void Dispose()

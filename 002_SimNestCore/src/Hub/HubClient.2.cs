@@ -503,10 +503,10 @@ namespace SimNest.Core.Hub
         private async Task OnCmdAsync(JsonElement msg, CancellationToken ct)
         {
             // cmd_id falls back to 0 when it is missing or not an integer.
-            var cmdId = msg.TryGetProperty("cmd_id", out var cid) && cid.TryGetInt64(out var value) ? value : 0L;
-            // A missing type becomes empty, which reaches the default branch of
+            var cmdId = msg.TryGetProperty("cmd_id", out var cid) && cid.ValueKind == JsonValueKind.Number && cid.TryGetInt64(out var value) ? value : 0L;
+            // A missing or non-string type becomes empty, which reaches the default branch of
             // ExecuteCommandAsync and is answered as UNKNOWN_CMD.
-            var type = msg.TryGetProperty("type", out var ty) ? (ty.GetString() ?? string.Empty) : string.Empty;
+            var type = msg.TryGetProperty("type", out var ty) && ty.ValueKind == JsonValueKind.String ? (ty.GetString() ?? string.Empty) : string.Empty;
             // An absent or non-object payload becomes a default element, so every helper returns
             // null or empty for it.
             var payload = msg.TryGetProperty("payload", out var p) && p.ValueKind == JsonValueKind.Object ? p : default;

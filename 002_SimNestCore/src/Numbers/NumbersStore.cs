@@ -2,9 +2,10 @@
  * Keeps a table from phone number to COM port name and optional slot, keyed by the last ten digits
  * so that national and international forms of one number meet. Each public read goes through Load,
  * which rereads the JSON file when a path is set and otherwise copies the in-memory map. Each
- * change copies the map, updates it, swaps it into the cache under the lock and rewrites the whole
- * file. The cached map is the fallback whenever the file is missing or unreadable. CSV import
- * feeds Remember row by row, and CSV export reads All.
+ * change, one at a time, copies the map, updates it, swaps it into the cache under the lock and
+ * rewrites the whole file, unless the file could not be read. The cached map is the fallback
+ * whenever the file is missing or unreadable. CSV import feeds Remember row by row, and CSV export
+ * reads All.
  */
 using System;
 using System.Collections.Generic;
@@ -51,6 +52,10 @@ namespace SimNest.Core.Numbers
         private readonly string? _path;
         private readonly ILogger? _log;
         private readonly object _gate = new object();
+        /// <summary>One change at a time, from its Load to its Save, so none drops another's entry; Load takes it too.</summary>
+        private readonly object _changeGate = new object();
+        /// <summary>Set while the file exists but cannot be read, so Save does not write over it.</summary>
+        private bool _unreadable;
         /// <summary>
         /// Holds the last map read or written. It is replaced whole rather than edited in place,
         /// and it is only touched under _gate.
@@ -102,26 +107,29 @@ namespace SimNest.Core.Numbers
             string normalized = ComName.Normalize(com);
             if (key.Length == 0 || normalized.Length == 0) return null;
 
-            // Load returns a copy, so other readers only see the new entry once the map is swapped
-            // into the cache below.
-            var map = Load();
-            map.TryGetValue(key, out var existing);
-            var entry = new NumberEntry
+            lock (_changeGate)
             {
-                Msisdn = (msisdn ?? string.Empty).Trim(),
-                Com = normalized,
-                Slot = slot ?? existing?.Slot,
-                UpdatedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
-            };
-            lock (_gate)
-            {
-                map[key] = entry;
-                _numbers = map;
+                // Load returns a copy, so other readers only see the new entry once the map is
+                // swapped into the cache below.
+                var map = Load();
+                map.TryGetValue(key, out var existing);
+                var entry = new NumberEntry
+                {
+                    Msisdn = (msisdn ?? string.Empty).Trim(),
+                    Com = normalized,
+                    Slot = slot ?? existing?.Slot,
+                    UpdatedAt = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
+                };
+                lock (_gate)
+                {
+                    map[key] = entry;
+                    _numbers = map;
+                }
+                // Written after the cache lock is released. A write failure is only logged, and
+                // the cached map still holds the change.
+                Save(map);
+                return entry;
             }
-            // Written after the lock is released. A write failure is only logged, and the cached
-            // map still holds the change.
-            Save(map);
-            return entry;
         }
 
         /// <summary>All entries, for inspection/export (sorted by com).</summary>
@@ -181,22 +189,29 @@ namespace SimNest.Core.Numbers
                 // touching the cache.
                 lock (_gate) return new Dictionary<string, NumberEntry>(_numbers, StringComparer.Ordinal);
             }
-            try
+            // Under the change lock, so a read never meets a write half done and the flag belongs
+            // to the change that reads it.
+            lock (_changeGate)
             {
-                string text = File.ReadAllText(_path, Encoding.UTF8);
-                var file = JsonSerializer.Deserialize<NumbersFile>(text, JsonOptions);
-                var map = file?.Numbers ?? new Dictionary<string, NumberEntry>(StringComparer.Ordinal);
-                // A successful read replaces the cache, and a JSON null document yields an empty
-                // map.
-                lock (_gate) _numbers = new Dictionary<string, NumberEntry>(map, StringComparer.Ordinal);
-            }
-            catch (FileNotFoundException) { /* first run: empty map */ }
-            catch (DirectoryNotFoundException) { /* first run: empty map */ }
-            catch (Exception ex)
-            {
-                // On a bad read the cache is kept, so lookups keep working from the last good
-                // contents.
-                _log?.Warn("numbers: 号码表读不动 / cannot read " + _path + ": " + ex.Message);
+                try
+                {
+                    string text = File.ReadAllText(_path, Encoding.UTF8);
+                    var file = JsonSerializer.Deserialize<NumbersFile>(text, JsonOptions);
+                    var map = file?.Numbers ?? new Dictionary<string, NumberEntry>(StringComparer.Ordinal);
+                    // A successful read replaces the cache, and a JSON null document yields an empty
+                    // map.
+                    lock (_gate) _numbers = new Dictionary<string, NumberEntry>(map, StringComparer.Ordinal);
+                    _unreadable = false;
+                }
+                catch (FileNotFoundException) { _unreadable = false; /* first run: empty map */ }
+                catch (DirectoryNotFoundException) { _unreadable = false; /* first run: empty map */ }
+                catch (Exception ex)
+                {
+                    // On a bad read the cache is kept, so lookups keep working from the last good
+                    // contents, and the file is left as it is for repair.
+                    _unreadable = true;
+                    _log?.Warn("numbers: 号码表读不动 / cannot read " + _path + ": " + ex.Message);
+                }
             }
             // Always returns a copy, so callers may edit the result freely.
             lock (_gate) return new Dictionary<string, NumberEntry>(_numbers, StringComparer.Ordinal);
@@ -204,7 +219,7 @@ namespace SimNest.Core.Numbers
 
         private void Save(Dictionary<string, NumberEntry> numbers)
         {
-            if (_path == null) return;
+            if (_path == null || _unreadable) return;
             try
             {
                 string? dir = Path.GetDirectoryName(_path);

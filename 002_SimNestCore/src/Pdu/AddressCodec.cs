@@ -95,7 +95,8 @@ namespace SimNest.Core.Pdu
 
         /// <summary>
         /// Encodes a destination address (digit count, type-of-address, BCD). A leading '+'
-        /// selects international (0x91). Characters other than digits, '*' and '#' are dropped.
+        /// selects international (0x91). '*' and '#' become the BCD nibbles A and B; other
+        /// characters are dropped.
         /// </summary>
         public static string Encode(string number)
         {
@@ -103,7 +104,7 @@ namespace SimNest.Core.Pdu
             bool international = value.StartsWith("+", StringComparison.Ordinal);
             var sb = new StringBuilder(value.Length);
             foreach (char ch in value)
-                if ((ch >= '0' && ch <= '9') || ch == '*' || ch == '#') sb.Append(ch);
+                if ((ch >= '0' && ch <= '9') || ch == '*' || ch == '#') sb.Append(ch == '*' ? 'A' : ch == '#' ? 'B' : ch);
             string digits = sb.ToString();
             // Input with no dialable character, including null, is rejected here rather than
             // encoded as an empty address.

@@ -1,5 +1,6 @@
 /*
- * Maps a data coding scheme byte to the payload alphabet and back, and USSD uses the same mapping.
+ * Maps a data coding scheme byte to the payload alphabet and back; USSD reads the cell-broadcast
+ * groups below 0x40 and shares the rest of the mapping.
  */
 namespace SimNest.Core.Pdu
 {
@@ -27,7 +28,17 @@ namespace SimNest.Core.Pdu
             return SmsEncoding.Gsm7;
         }
 
-        public static SmsEncoding DecodeUssd(int dcs) => Decode(dcs);
+        /// <summary>
+        /// USSD uses the cell-broadcast coding groups (3GPP TS 23.038 §5): below 0x40 every value
+        /// is a language in GSM 7-bit except 0x11, UCS-2 behind a language prefix; from 0x40 on the
+        /// SMS groups apply.
+        /// </summary>
+        public static SmsEncoding DecodeUssd(int dcs)
+        {
+            int value = dcs & 0xFF;
+            if (value < 0x40) return value == 0x11 ? SmsEncoding.Ucs2 : SmsEncoding.Gsm7;
+            return Decode(value);
+        }
 
         /// <summary>
         /// Emits general-group values, which Decode maps back to the same encoding.

@@ -355,15 +355,17 @@ namespace SimNest.Core.Pdu
         /// <summary>
         /// Split an outbound body into wire segments: GSM 7-bit when every
         /// character fits (extension characters count as two), otherwise UCS-2.
-        /// Concatenated UDH costs 7 septets / 3 UCS-2 units per segment.
+        /// Concatenated UDH costs 7 septets / 3 UCS-2 units per segment, one more of each with a
+        /// 16-bit reference.
         /// </summary>
-        public static SegmentPlan PlanSegments(string body, bool forceUcs2 = false)
+        public static SegmentPlan PlanSegments(string body, bool forceUcs2 = false, int udhBits = 8)
         {
             var text = body ?? string.Empty;
             // forceUcs2 selects UCS-2 even for text that GSM 7-bit could carry.
             var encoding = !forceUcs2 && Gsm7.CanEncode(text) ? SmsEncoding.Gsm7 : SmsEncoding.Ucs2;
             var single = encoding == SmsEncoding.Gsm7 ? Gsm7Single : Ucs2Single;
-            var multi = encoding == SmsEncoding.Gsm7 ? Gsm7Multi : Ucs2Multi;
+            // The 16-bit reference header is one octet longer: 152 septets or 66 UCS-2 units.
+            var multi = (encoding == SmsEncoding.Gsm7 ? Gsm7Multi : Ucs2Multi) - (udhBits == 16 ? 1 : 0);
 
             // Each unit is a single char or a surrogate pair with its cost, so a split never
             // breaks a pair and GSM escape pairs stay together.
@@ -485,7 +487,7 @@ namespace SimNest.Core.Pdu
         /// </summary>
         public static IReadOnlyList<SubmitPdu> BuildSubmitPdus(string to, string body, int reference = 0, bool forceUcs2 = false, int udhBits = 8)
         {
-            var plan = PlanSegments(body, forceUcs2);
+            var plan = PlanSegments(body, forceUcs2, udhBits);
             var total = plan.Segments.Count;
             var result = new List<SubmitPdu>(total);
             for (var i = 0; i < total; i++)

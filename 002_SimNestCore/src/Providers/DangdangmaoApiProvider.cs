@@ -48,9 +48,11 @@ namespace SimNest.Core.Providers
             _options = options;
             _ownsHttp = http == null;
             _http = http ?? new HttpClient();
-            // The timeout is written to whichever client is used, including one passed in. Values
+            // The timeout is written to whichever client is used, including one passed in that has
+            // sent no request yet; a client already in use refuses it and keeps its own. Values
             // below 1000 ms are raised, so 300 becomes 1000.
-            _http.Timeout = System.TimeSpan.FromMilliseconds(System.Math.Max(1000, options.HttpTimeoutMs));
+            try { _http.Timeout = System.TimeSpan.FromMilliseconds(System.Math.Max(1000, options.HttpTimeoutMs)); }
+            catch (System.InvalidOperationException) { }
             _log = log;
         }
 
@@ -394,15 +396,27 @@ namespace SimNest.Core.Providers
 
         private static readonly string[] OnlineHints = { "已连接", "在线", "online", "connected", "ready" };
 
+        /// <summary>Negated states that contain an online hint.</summary>
+        private static readonly string[] OfflineHints = { "disconnected", "not connected", "not ready", "不在线" };
+
         /// getPortList 的 State 多为中文,"已连接"等及英文镜像都算在线。
         public static bool IsOnlineState(string? state)
         {
             // Matching is a lowercase substring test, so 'READY' or 'online (4G)' counts as
-            // online. An empty state never does.
+            // online, unless a negated form such as 'disconnected' or 'not ready' is found first.
+            // An empty state never does.
             var normalized = (state ?? string.Empty).Trim().ToLowerInvariant();
             if (normalized.Length == 0)
             {
                 return false;
+            }
+
+            foreach (var hint in OfflineHints)
+            {
+                if (normalized.IndexOf(hint, System.StringComparison.Ordinal) >= 0)
+                {
+                    return false;
+                }
             }
 
             foreach (var hint in OnlineHints)

@@ -163,7 +163,9 @@ namespace SimNest.Core.State
                 }
                 catch (Exception e)
                 {
-                    // 盘写不了也不能让监听挂掉 / A failed write must not kill the loops.
+                    // 盘写不了也不能让监听挂掉 / A failed write must not kill the loops. The state
+                    // stays dirty, so the next flush tries again.
+                    lock (_gate) _dirty = true;
                     _log?.Error("state: 写盘失败 / write failed: " + e.Message);
                 }
             }

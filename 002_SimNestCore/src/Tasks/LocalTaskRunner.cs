@@ -188,14 +188,15 @@ namespace SimNest.Core.Tasks
                 // 健康但久没收到短信 / Healthy but no inbound SMS for too long.
                 if (_rules.RestartOnNoSms && healthy)
                 {
-                    // The port's own last-SMS time is used when it parses; SeenAt, set when the
-                    // port was first seen and after each no-SMS reboot, stands in when that value
-                    // is missing or unreadable.
-                    var last = ParseTime(port.LastSmsAt) ?? state.SeenAt;
+                    // The later of the port's own last-SMS time and SeenAt counts. SeenAt, set when
+                    // the port was first seen and after each no-SMS reboot, stands in when that
+                    // value is missing or unreadable, and spaces the reboots NoSmsHours apart.
+                    var parsed = ParseTime(port.LastSmsAt);
+                    var last = parsed > state.SeenAt ? parsed.Value : state.SeenAt;
                     if ((now - last).TotalHours >= _rules.NoSmsHours)
                     {
-                        // Reset whether or not the reboot succeeds, so fallback-based reboots are
-                        // spaced NoSmsHours apart.
+                        // Reset whether or not the reboot succeeds, so reboots are spaced
+                        // NoSmsHours apart.
                         state.SeenAt = now;
                         if (await RestartAsync(port.Com, _rules.NoSmsHours.ToString(CultureInfo.InvariantCulture) + "h 没收到短信 / no inbound sms", ct).ConfigureAwait(false))
                             report.Restarted.Add(port.Com);

@@ -70,7 +70,12 @@ namespace SimNest.Core.Update
             // in /updates without it would resolve latest.json beside updates rather than inside
             // it.
             var root = new Uri(baseUrl.EndsWith("/", StringComparison.Ordinal) ? baseUrl : baseUrl + "/");
-            var text = await _http.GetStringAsync(new Uri(root, "latest.json")).ConfigureAwait(false);
+            string text;
+            using (var response = await _http.GetAsync(new Uri(root, "latest.json"), ct).ConfigureAwait(false))
+            {
+                response.EnsureSuccessStatusCode();
+                text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            }
             var info = JsonSerializer.Deserialize<UpdateInfo>(text, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true
@@ -91,9 +96,9 @@ namespace SimNest.Core.Update
         /// </summary>
         public static bool IsNewer(string current, string candidate)
         {
-            // Compares with System.Version: 'v1.2' against '1.2.1' gives 1.2 versus 1.2.1, and a
-            // missing build part ranks below 1, so the candidate is newer. Unparseable input on
-            // either side gives false.
+            // Compares with System.Version: 'v1.2' against '1.2.1' gives 1.2.0 versus 1.2.1, so the
+            // candidate is newer, while '1.2' against '1.2.0' is the same version. Unparseable
+            // input on either side gives false.
             if (!TryParse(current, out var a) || !TryParse(candidate, out var b)) return false;
             return b > a;
         }
@@ -106,10 +111,12 @@ namespace SimNest.Core.Update
         {
             version = new Version(0, 0, 0);
             // Null becomes empty and every leading v or V is removed, so 'V2.0' parses as 2.0;
-            // Version.TryParse needs two to four numeric parts, so a bare '3' fails.
+            // Version.TryParse needs two to four numeric parts, so a bare '3' fails. A missing
+            // build or revision part counts as 0, so 2.0 and 2.0.0.0 are equal.
             var text = (value ?? string.Empty).Trim().TrimStart('v', 'V');
-            if (text.Length == 0) return false;
-            return Version.TryParse(text, out version!);
+            if (text.Length == 0 || !Version.TryParse(text, out var parsed)) return false;
+            version = new Version(parsed.Major, parsed.Minor, Math.Max(0, parsed.Build), Math.Max(0, parsed.Revision));
+            return true;
         }
 
         /// <summary>
@@ -120,7 +127,12 @@ namespace SimNest.Core.Update
         public async Task DownloadAndVerifyAsync(UpdateInfo info, string targetPath, CancellationToken ct)
         {
             // The whole bundle is held in memory so it can be hashed before anything reaches disk.
-            var bytes = await _http.GetByteArrayAsync(info.Url).ConfigureAwait(false);
+            byte[] bytes;
+            using (var response = await _http.GetAsync(info.Url, ct).ConfigureAwait(false))
+            {
+                response.EnsureSuccessStatusCode();
+                bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+            }
             using (var sha = SHA256.Create())
             {
                 var hex = BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", string.Empty).ToLowerInvariant();

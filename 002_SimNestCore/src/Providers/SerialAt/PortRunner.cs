@@ -383,11 +383,9 @@ namespace SimNest.Core.Providers.SerialAt
                 catch (Exception error) { await ToErrorAsync(error).ConfigureAwait(false); }
                 try
                 {
-                    // On cancellation the delay completes as cancelled; WhenAny returns instead of
-                    // throwing, and the while condition then ends the loop.
-                    await Task.WhenAny(
-                        Task.Delay(_options.CycleMs, ct),
-                        _wake.WaitAsync(ct)).ConfigureAwait(false);
+                    // The timed wait leaves no waiter behind when CycleMs passes first, so the
+                    // next Kick wakes this loop; cancellation throws and ends it.
+                    await _wake.WaitAsync(_options.CycleMs, ct).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) { break; }
             }
