@@ -27,6 +27,7 @@ namespace SimNest.App.Forms
         private readonly RollingFileLogger _logger;
 
         private int _smsToday;
+        private DateTime _smsDay = DateTime.Today;
         private bool _exiting;
 
         private readonly NotifyIcon _tray = new NotifyIcon();
@@ -256,8 +257,8 @@ namespace SimNest.App.Forms
 
             var menu = new ContextMenuStrip();
             menu.Items.Add("显示 / Show", null, (s, e) => ShowWindow());
-            menu.Items.Add("重连 Hub / Reconnect", null, async (s, e) => await ReconnectAsync().ConfigureAwait(true));
-            menu.Items.Add("重新扫描端口 / Rescan ports", null, async (s, e) => await RescanAsync().ConfigureAwait(true));
+            menu.Items.Add("重连 Hub / Reconnect", null, async (s, e) => await Guarded(ReconnectAsync).ConfigureAwait(true));
+            menu.Items.Add("重新扫描端口 / Rescan ports", null, async (s, e) => await Guarded(RescanAsync).ConfigureAwait(true));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("退出 / Exit", null, (s, e) => ExitApp());
             _tray.ContextMenuStrip = menu;
@@ -358,6 +359,23 @@ namespace SimNest.App.Forms
                 action();
                 return Task.CompletedTask;
             });
+        }
+
+        /// <summary>
+        /// For menu and tray items and calls that nothing awaits: any exception is logged as an
+        /// event and shown, as the Button wrapper does, instead of escaping.
+        /// </summary>
+        private async Task Guarded(Func<Task> action)
+        {
+            try
+            {
+                await action().ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                AddEvent("error", ex.Message);
+                MessageBox.Show(ex.Message, "SimNest", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
 
         /// <summary>
@@ -481,10 +499,10 @@ namespace SimNest.App.Forms
             }
 
             var menu = new ContextMenuStrip();
-            menu.Items.Add("读号(互发短信)/ Read number", null, async (s, e) => await ReadNumbersAsync(SelectedComs()).ConfigureAwait(true));
-            menu.Items.Add("重启口 / Restart port", null, async (s, e) => await ForEachSelectedAsync("重启 / restart", com => _agent.Provider.RebootPortAsync(com, CancellationToken.None)).ConfigureAwait(true));
-            menu.Items.Add("启用 / Enable", null, async (s, e) => await ForEachSelectedAsync("启用 / enable", com => _agent.Provider.SetPortEnabledAsync(com, true, CancellationToken.None)).ConfigureAwait(true));
-            menu.Items.Add("禁用 / Disable", null, async (s, e) => await ForEachSelectedAsync("禁用 / disable", com => _agent.Provider.SetPortEnabledAsync(com, false, CancellationToken.None)).ConfigureAwait(true));
+            menu.Items.Add("读号(互发短信)/ Read number", null, async (s, e) => await Guarded(() => ReadNumbersAsync(SelectedComs())).ConfigureAwait(true));
+            menu.Items.Add("重启口 / Restart port", null, async (s, e) => await Guarded(() => ForEachSelectedAsync("重启 / restart", com => _agent.Provider.RebootPortAsync(com, CancellationToken.None))).ConfigureAwait(true));
+            menu.Items.Add("启用 / Enable", null, async (s, e) => await Guarded(() => ForEachSelectedAsync("启用 / enable", com => _agent.Provider.SetPortEnabledAsync(com, true, CancellationToken.None))).ConfigureAwait(true));
+            menu.Items.Add("禁用 / Disable", null, async (s, e) => await Guarded(() => ForEachSelectedAsync("禁用 / disable", com => _agent.Provider.SetPortEnabledAsync(com, false, CancellationToken.None))).ConfigureAwait(true));
             menu.Items.Add(new ToolStripSeparator());
             menu.Items.Add("发短信 / Send SMS", null, (s, e) =>
             {
@@ -512,7 +530,7 @@ namespace SimNest.App.Forms
             _ports.ContextMenuStrip = menu;
 
             var bar = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
-            bar.Items.Add(new ToolStripButton("刷新 / Reload", null, async (s, e) => await RescanAsync().ConfigureAwait(true)));
+            bar.Items.Add(new ToolStripButton("刷新 / Reload", null, async (s, e) => await Guarded(RescanAsync).ConfigureAwait(true)));
             bar.Items.Add(new ToolStripButton("导出 CSV / Export", null, (s, e) => ExportPortsCsv()));
             bar.Items.Add(new ToolStripButton("显示/隐藏号码 / Mask", null, (s, e) =>
             {
@@ -755,6 +773,13 @@ namespace SimNest.App.Forms
             while (_smsRows.Count > 2000)
             {
                 _smsRows.RemoveAt(_smsRows.Count - 1);
+            }
+
+            // The count starts again on the first message of a new day.
+            if (_smsDay != DateTime.Today)
+            {
+                _smsDay = DateTime.Today;
+                _smsToday = 0;
             }
 
             _smsToday++;
@@ -1268,44 +1293,56 @@ namespace SimNest.App.Forms
 
         private void SaveConfigFromUi()
         {
-            AppConfig config = _agent.Config;
-            config.HubUrl = _cfgHubUrl.Text.Trim();
-            config.DeviceCode = _cfgDevice.Text.Trim();
-            // An empty token box leaves the stored token as it is. A newly entered token is
-            // cleared from the box right after it is taken.
-            if (_cfgToken.Text.Length > 0)
+            // The page is read into a copy first and into the live config only once the copy
+            // passes Validate.
+            void ReadUi(AppConfig config)
             {
-                config.DeviceToken = _cfgToken.Text.Trim();
-                _cfgToken.Clear();
-                _cfgTokenState.Text = "(已配置 / configured)";
+                config.HubUrl = _cfgHubUrl.Text.Trim();
+                config.DeviceCode = _cfgDevice.Text.Trim();
+                // An empty token box leaves the stored token as it is.
+                if (_cfgToken.Text.Length > 0)
+                {
+                    config.DeviceToken = _cfgToken.Text.Trim();
+                }
+
+                config.Provider = _cfgProvider.SelectedItem as string ?? "serial_at";
+                config.SerialAt.PortFilter = SplitList(_cfgFilter.Text);
+                config.SerialAt.ExcludePorts = SplitList(_cfgExclude.Text);
+                config.SimBank.Enabled = _cfgSimBank.Checked;
+                config.SimBank.Port = _cfgSimBankPort.Text.Trim();
+                config.MinimizeToTray = _cfgTray.Checked;
+                config.LogLevel = _cfgLogLevel.SelectedItem as string ?? "info";
+                config.UpdateUrl = _cfgUpdateUrl.Text.Trim();
+
+                config.StartWithWindows = _cfgAutoStart.Checked;
+
+                config.Tasks.RestartOnNoSignal = _ruleNoSignal.Checked;
+                config.Tasks.NoSignalSeconds = (int)_ruleNoSignalSec.Value;
+                config.Tasks.NoSignalMaxRetries = (int)_ruleNoSignalRetry.Value;
+                config.Tasks.RestartOnNoSms = _ruleNoSms.Checked;
+                config.Tasks.NoSmsHours = (int)_ruleNoSmsHours.Value;
+                config.Tasks.RotateSim = _ruleRotate.Checked;
+                config.Tasks.RotateMinutes = (int)_ruleRotateMin.Value;
             }
 
-            config.Provider = _cfgProvider.SelectedItem as string ?? "serial_at";
-            config.SerialAt.PortFilter = SplitList(_cfgFilter.Text);
-            config.SerialAt.ExcludePorts = SplitList(_cfgExclude.Text);
-            config.SimBank.Enabled = _cfgSimBank.Checked;
-            config.SimBank.Port = _cfgSimBankPort.Text.Trim();
-            config.MinimizeToTray = _cfgTray.Checked;
-            config.LogLevel = _cfgLogLevel.SelectedItem as string ?? "info";
-            config.UpdateUrl = _cfgUpdateUrl.Text.Trim();
-
-            config.StartWithWindows = _cfgAutoStart.Checked;
-
-            config.Tasks.RestartOnNoSignal = _ruleNoSignal.Checked;
-            config.Tasks.NoSignalSeconds = (int)_ruleNoSignalSec.Value;
-            config.Tasks.NoSignalMaxRetries = (int)_ruleNoSignalRetry.Value;
-            config.Tasks.RestartOnNoSms = _ruleNoSms.Checked;
-            config.Tasks.NoSmsHours = (int)_ruleNoSmsHours.Value;
-            config.Tasks.RotateSim = _ruleRotate.Checked;
-            config.Tasks.RotateMinutes = (int)_ruleRotateMin.Value;
-
-            // While Validate reports problems, nothing is saved, and neither the log level nor
-            // autostart is applied.
-            IReadOnlyList<string> problems = config.Validate();
+            // While Validate reports problems, nothing is saved or changed in memory, and neither
+            // the log level nor autostart is applied.
+            AppConfig candidate = _agent.Config.Clone();
+            ReadUi(candidate);
+            IReadOnlyList<string> problems = candidate.Validate();
             if (problems.Count > 0)
             {
                 MessageBox.Show(string.Join(Environment.NewLine, problems), "配置有问题 / invalid config", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
+            }
+
+            AppConfig config = _agent.Config;
+            ReadUi(config);
+            // A newly entered token is cleared from the box once it is taken.
+            if (_cfgToken.Text.Length > 0)
+            {
+                _cfgToken.Clear();
+                _cfgTokenState.Text = "(已配置 / configured)";
             }
 
             _store.Save(config);
@@ -1314,9 +1351,9 @@ namespace SimNest.App.Forms
             _agent.Rules.Start();
             AddEvent("info", "配置已保存 / settings saved");
             MessageBox.Show("已保存。Hub 会按新配置重连;换 provider 或串口参数请重启客户端。", "SimNest", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            // This call is not awaited. When the Hub is not configured, ReconnectAsync only shows
-            // its message and returns.
-            _ = ReconnectAsync();
+            // This call is not awaited; Guarded shows a failure. When the Hub is not configured,
+            // ReconnectAsync only shows its message and returns.
+            _ = Guarded(ReconnectAsync);
         }
 
         /// <summary>
