@@ -52,7 +52,10 @@ namespace SimNest.Core.Numbers
         private readonly string? _path;
         private readonly ILogger? _log;
         private readonly object _gate = new object();
-        /// <summary>One change at a time, from its Load to its Save, so none drops another's entry; Load takes it too.</summary>
+        /// <summary>
+        /// One change at a time, from its Load to its Save, so none drops another's entry. Load
+        /// takes it too.
+        /// </summary>
         private readonly object _changeGate = new object();
         /// <summary>Set while the file exists but cannot be read, so Save does not write over it.</summary>
         private bool _unreadable;
@@ -198,8 +201,8 @@ namespace SimNest.Core.Numbers
                     string text = File.ReadAllText(_path, Encoding.UTF8);
                     var file = JsonSerializer.Deserialize<NumbersFile>(text, JsonOptions);
                     var map = file?.Numbers ?? new Dictionary<string, NumberEntry>(StringComparer.Ordinal);
-                    // A successful read replaces the cache, and a JSON null document yields an empty
-                    // map.
+                    // A successful read replaces the cache, and a JSON null document yields an
+                    // empty map.
                     lock (_gate) _numbers = new Dictionary<string, NumberEntry>(map, StringComparer.Ordinal);
                     _unreadable = false;
                 }

@@ -411,12 +411,9 @@ namespace SimNest.Core.Providers
                 return false;
             }
 
-            foreach (var hint in OfflineHints)
+            if (System.Array.Exists(OfflineHints, hint => normalized.IndexOf(hint, System.StringComparison.Ordinal) >= 0))
             {
-                if (normalized.IndexOf(hint, System.StringComparison.Ordinal) >= 0)
-                {
-                    return false;
-                }
+                return false;
             }
 
             foreach (var hint in OnlineHints)
