@@ -333,12 +333,7 @@ namespace SimNest.App.Forms
                 button.Enabled = false;
                 try
                 {
-                    await action().ConfigureAwait(true);
-                }
-                catch (Exception ex)
-                {
-                    AddEvent("error", ex.Message);
-                    MessageBox.Show(ex.Message, "SimNest", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    await Guarded(action).ConfigureAwait(true);
                 }
                 finally
                 {
@@ -362,8 +357,8 @@ namespace SimNest.App.Forms
         }
 
         /// <summary>
-        /// For menu and tray items and calls that nothing awaits: any exception is logged as an
-        /// event and shown, as the Button wrapper does, instead of escaping.
+        /// For buttons, menu and tray items and calls that nothing awaits: any exception is logged
+        /// as an event and shown instead of escaping.
         /// </summary>
         private async Task Guarded(Func<Task> action)
         {
