@@ -217,12 +217,12 @@ public sealed class AtSession : IDisposable
         {
             // The state is passed as a tuple to a static lambda, so nothing is captured. The
             // message reports the effective deadline, e.g. "AT+COPS=? 超时 120000ms / timed out".
-            var (session, value, watchdogMs) = ((AtSession, Pending, int))state!;
+            var (session, pending, watchdogMs) = ((AtSession, Pending, int))state!;
             // Goes through Settle like every other outcome, so a timer that fires after OK has
             // already settled the command does nothing.
-            session.Settle(value, null, new AtException(
-                $"{value.Command} 超时 {watchdogMs.ToString(CultureInfo.InvariantCulture)}ms / timed out",
-                "AT_TIMEOUT", value.Command, AtErrorKind.Timeout, lines: value.Snapshot()));
+            session.Settle(pending, null, new AtException(
+                $"{pending.Command} 超时 {watchdogMs.ToString(CultureInfo.InvariantCulture)}ms / timed out",
+                "AT_TIMEOUT", pending.Command, AtErrorKind.Timeout, lines: pending.Snapshot()));
         }, (this, pending, timeoutMs), timeoutMs, Timeout.Infinite);
 
         // Only cancellable tokens are registered; otherwise Registration stays default, and
@@ -231,11 +231,11 @@ public sealed class AtSession : IDisposable
         {
             pending.Registration = ct.Register(static state =>
             {
-                var (session, value) = ((AtSession, Pending))state!;
+                var (session, pending) = ((AtSession, Pending))state!;
                 // Reported with Kind Closed but code AT_CANCELLED, so callers tell a cancellation
                 // apart from a dropped port by Code.
-                session.Settle(value, null, new AtException(value.Command + " 被取消 / cancelled",
-                    "AT_CANCELLED", value.Command, AtErrorKind.Closed, lines: value.Snapshot()));
+                session.Settle(pending, null, new AtException(pending.Command + " 被取消 / cancelled",
+                    "AT_CANCELLED", pending.Command, AtErrorKind.Closed, lines: pending.Snapshot()));
             }, (this, pending));
         }
 

@@ -80,8 +80,8 @@ namespace SimNest.Core.Pdu
             {
                 // For alphanumeric addresses the length counts semi-octets of 4 bits over 7-bit
                 // characters, so 14 semi-octets give 14*4/7 = 8 septets.
-                int sepsets = numberLength * 4 / 7;
-                byte[] septets = Gsm7.Unpack(buffer, offset + 2, bytes, sepsets, 0);
+                int septetCount = numberLength * 4 / 7;
+                byte[] septets = Gsm7.Unpack(buffer, offset + 2, bytes, septetCount, 0);
                 string name = Gsm7.Decode(septets);
                 return new SmsAddress(name, typeOfNumber, numberingPlan, consumed);
             }

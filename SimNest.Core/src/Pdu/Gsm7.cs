@@ -74,7 +74,7 @@ namespace SimNest.Core.Pdu
 
             // The escape position must never be emitted as a plain character, so it is removed
             // from the reverse index; Decode still treats that septet as the escape.
-            index.Remove('\x1B');
+            index.Remove((char)Esc);
             return index;
         }
 

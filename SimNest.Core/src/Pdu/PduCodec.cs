@@ -195,12 +195,12 @@ namespace SimNest.Core.Pdu
                 // Bits 0x18 of the first octet give the validity-period format: 0x10 means a
                 // one-octet relative period, 0x08 or 0x18 means seven octets, and 0 means there is
                 // no period. The period is skipped, not stored.
-                var vpfEnhanced = first & 0x18;
-                if (vpfEnhanced == 0x10)
+                var vpf = first & 0x18;
+                if (vpf == 0x10)
                 {
                     offset += 1;
                 }
-                else if (vpfEnhanced == 0x08 || vpfEnhanced == 0x18)
+                else if (vpf == 0x08 || vpf == 0x18)
                 {
                     offset += 7;
                 }
@@ -460,7 +460,7 @@ namespace SimNest.Core.Pdu
 
             // Field order: first octet, message reference, destination, PID 00, DCS, validity,
             // UDL, user data.
-            var command = Hex.ToHex((byte)first)
+            var tpdu = Hex.ToHex((byte)first)
                 + Hex.ToHex((byte)mr)
                 + AddressCodec.Encode(to)
                 + "00"
@@ -469,11 +469,11 @@ namespace SimNest.Core.Pdu
                 + Hex.ToHex((byte)content.Udl)
                 + content.Hex;
 
-            // The leading 00 is an empty SMSC field that TpLen leaves out; e.g. a command of 36
+            // The leading 00 is an empty SMSC field that TpLen leaves out; e.g. a TPDU of 36
             // hex digits gives a TpLen of 18.
             return new SubmitPdu(
-                ("00" + command).ToUpperInvariant(),
-                command.Length / 2,
+                ("00" + tpdu).ToUpperInvariant(),
+                tpdu.Length / 2,
                 kind,
                 sequence,
                 total,

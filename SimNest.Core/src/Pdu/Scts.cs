@@ -62,8 +62,8 @@ namespace SimNest.Core.Pdu
             var zone = buffer[offset + 6];
             // The tens digit of the quarter-hour count has only three bits because bit 0x08 is the
             // sign; e.g. 0x23 gives 3 * 10 + 2 = 32 quarters, which is 480 minutes ahead.
-            var zoneByte = (zone & 0x07) * 10 + (zone >> 4);
-            var offsetMinutes = ((zone & 0x08) != 0 ? -zoneByte : zoneByte) * 15;
+            var quarters = (zone & 0x07) * 10 + (zone >> 4);
+            var offsetMinutes = ((zone & 0x08) != 0 ? -quarters : quarters) * 15;
 
             // Two-digit years 70 to 99 map to 19xx, and 00 to 69 map to 20xx.
             var fullYear = year >= 70 ? 1900 + year : 2000 + year;

@@ -24,7 +24,7 @@ namespace SimNest.Core.Pdu
         public bool IsAlphanumeric
         {
             // A type-of-number of 5 marks an alphanumeric sender.
-            get { return Ton == 5; }
+            get { return Ton == (int)AddressType.Alphanumeric; }
         }
     }
 }
