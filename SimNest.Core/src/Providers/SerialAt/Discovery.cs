@@ -89,7 +89,7 @@ public static class Discovery
     /// spaces, in that order.
     /// </summary>
     public static string MatchText(SerialPortInfo port)
-        => string.Join(" ", ArrayHelpers.FindAll(new[] { port.Manufacturer, port.FriendlyName, port.PnpId, port.VendorId },
+        => string.Join(" ", Array.FindAll(new[] { port.Manufacturer, port.FriendlyName, port.PnpId, port.VendorId },
             v => !string.IsNullOrEmpty(v)));
 
     public static bool MatchesAnyFilter(string text, IReadOnlyList<string> filters)
@@ -104,18 +104,5 @@ public static class Discovery
             if (lower.IndexOf((f ?? string.Empty).ToLowerInvariant(), System.StringComparison.Ordinal) >= 0) return true;
         }
         return false;
-    }
-}
-
-internal static class ArrayHelpers
-{
-    /// <summary>
-    /// Returns a new array of the elements the predicate accepts, in their original order.
-    /// </summary>
-    public static string[] FindAll(this string[] source, System.Func<string, bool> predicate)
-    {
-        var list = new List<string>(source.Length);
-        foreach (var s in source) if (predicate(s)) list.Add(s);
-        return list.ToArray();
     }
 }

@@ -247,17 +247,17 @@ public static class MccMnc
             carrier = opCarrier;
         }
 
-        // hasCountry guards the fallback read below, so country fields are set only when the split
+        // hasCountry guards the countryEntry read below, so country fields are set only when the split
         // worked and the MCC is in the country table.
         var hasCountry = imsiOk && Countries.TryGetValue(mcc, out _);
-        Countries.TryGetValue(imsiOk ? mcc : string.Empty, out var fallback);
+        Countries.TryGetValue(imsiOk ? mcc : string.Empty, out var countryEntry);
 
         return new GeoInfo
         {
             Mcc = imsiOk ? mcc : null,
             Mnc = imsiOk ? mnc : null,
-            Country = hasCountry ? fallback![0] : null,     // ISO-2,如 "PH"
-            CountryName = hasCountry ? fallback![1] : null, // 中文 / English
+            Country = hasCountry ? countryEntry![0] : null,     // ISO-2,如 "PH"
+            CountryName = hasCountry ? countryEntry![1] : null, // 中文 / English
             Carrier = carrier,
         };
     }

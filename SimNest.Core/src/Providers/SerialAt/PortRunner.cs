@@ -543,7 +543,7 @@ namespace SimNest.Core.Providers.SerialAt
             // Coded errors keep their code, e.g. an AtException with Code AT_NO_RESPONSE becomes
             // "AT_NO_RESPONSE: <message>"; other exceptions contribute only their message.
             LastError = error is AtException at ? at.Code + ": " + at.Message
-                        : error is ProviderException use ? use.Code + ": " + use.Message
+                        : error is ProviderException provider ? provider.Code + ": " + provider.Message
                         : error.Message;
             _log?.Warn($"serial_at {Com}: " + LastError);
             await CloseSessionAsync().ConfigureAwait(false);
@@ -618,7 +618,7 @@ namespace SimNest.Core.Providers.SerialAt
             await TryAsync("ATE0", null, ct).ConfigureAwait(false);
             await TryAsync("AT+CMEE=1", null, ct).ConfigureAwait(false);
             await TryAsync("AT+CMGF=0", null, ct).ConfigureAwait(false);
-            // The CNUM setting has the module announce each newly stored message with a +CMTI line
+            // The CNMI setting has the module announce each newly stored message with a +CMTI line
             // carrying its storage index, which OnUrc records.
             await TryAsync("AT+CNMI=2,1,0,0,0", null, ct).ConfigureAwait(false);
 
@@ -773,9 +773,9 @@ namespace SimNest.Core.Providers.SerialAt
                 var csq = await TryAsync("AT+CSQ", null, ct).ConfigureAwait(false);
                 Signal = ParseCsq(csq?.FirstLine);
                 _dueCsq = now.AddMilliseconds(_options.CsqIntervalMs);
-                var cregAfter = await TryAsync("AT+CREG?", null, ct).ConfigureAwait(false);
-                var cereg2 = await TryAsync("AT+CEREG?", null, ct).ConfigureAwait(false);
-                var stillRegistered = IsRegistered(ParseCregStat(cregAfter?.FirstLine), ParseCregStat(cereg2?.FirstLine));
+                var creg = await TryAsync("AT+CREG?", null, ct).ConfigureAwait(false);
+                var cereg = await TryAsync("AT+CEREG?", null, ct).ConfigureAwait(false);
+                var stillRegistered = IsRegistered(ParseCregStat(creg?.FirstLine), ParseCregStat(cereg?.FirstLine));
                 // Ready needs registration and a known signal, as in CheckRegistrationAsync;
                 // calling SetState with the current state just republishes a changed signal value.
                 if (stillRegistered && Signal != null) SetState(PortState.Ready);
@@ -959,7 +959,7 @@ namespace SimNest.Core.Providers.SerialAt
             await ExecAsync(async () =>
             {
                 if (_session == null) return false;
-                // trySoft (probe-and-proceed): a module may cut power before emitting any
+                // TrySoftAsync (probe-and-proceed): a module may cut power before emitting any
                 // terminator, so a timeout is ignored and the reboot is always reported
                 // as accepted.
                 await TrySoftAsync(
@@ -1047,7 +1047,7 @@ namespace SimNest.Core.Providers.SerialAt
             foreach (var line in lines ?? Array.Empty<string>())
             {
                 var match = CnumPattern.Match(line);
-                // The number field needs five consecutive digits, so +CNUM: "",“+1234567”,145
+                // The number field needs five consecutive digits, so +CNUM: "","+1234567",145
                 // yields "+1234567" and a short or empty field is skipped; the first qualifying
                 // line wins.
                 if (match.Success && Regex.IsMatch(match.Groups[1].Value, @"\d{5,}"))
