@@ -414,10 +414,9 @@ namespace SimNest.Core.Hub
 
                 case "cmd":
                     // Run apart from the reader loop so a slow command never stalls acks / heartbeats.
-                    var command = root;
                     // Fire-and-forget on the pool; the connection's token is passed on, so
                     // stopping the client also cancels commands still running.
-                    _ = Task.Run(() => OnCmdAsync(command, ct));
+                    _ = Task.Run(() => OnCmdAsync(root, ct));
                     break;
 
                 case "error":

@@ -19,11 +19,11 @@ namespace SimNest.Core.Hub
         public string Version { get; set; } = "1.0.0";
         /// <summary>Keepalive period.</summary>
         public int PingIntervalMs { get; set; } = 15000;
-        /// <summary>No pong within this window means the link is dead.</summary>
-        public int PongTimeoutMs { get; set; } = 45000;
         /// <summary>
-        /// With the defaults, the pong window spans three ping periods (45000 / 15000).
+        /// No pong within this window means the link is dead. With the defaults, the pong window
+        /// spans three ping periods (45000 / 15000).
         /// </summary>
+        public int PongTimeoutMs { get; set; } = 45000;
         public int HelloTimeoutMs { get; set; } = 10000;
         public int ReconnectMinMs { get; set; } = 1000;
         public int ReconnectMaxMs { get; set; } = 30000;

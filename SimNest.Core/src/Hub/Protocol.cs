@@ -345,7 +345,7 @@ namespace SimNest.Core.Hub
             public string Message { get; set; } = "OK";
         }
 
-        /// <summary>result of a `send_ussd` command.</summary>
+        /// <summary>result of a `ussd` command.</summary>
         public sealed class UssdResultDto
         {
             [JsonPropertyName("com")]
@@ -367,7 +367,7 @@ namespace SimNest.Core.Hub
             public int? Dcs { get; set; }
         }
 
-        /// <summary>result of a `reboot` command.</summary>
+        /// <summary>result of a `reboot_port` / `restart_port` command.</summary>
         public sealed class RebootResultDto
         {
             [JsonPropertyName("com")]
@@ -386,7 +386,7 @@ namespace SimNest.Core.Hub
             public string State { get; set; } = string.Empty;
         }
 
-        /// <summary>result of a `sim_switch` command.</summary>
+        /// <summary>result of a `switch_sim` / `switch_by_phone` command.</summary>
         public sealed class SwitchResultDto
         {
             [JsonPropertyName("com")]
@@ -409,7 +409,7 @@ namespace SimNest.Core.Hub
             public string? Msisdn { get; set; }
         }
 
-        /// <summary>result of a `scan_ports` command.</summary>
+        /// <summary>result of a `scan` command.</summary>
         public sealed class ScanResultDto
         {
             /// <summary>
@@ -429,7 +429,7 @@ namespace SimNest.Core.Hub
             public IReadOnlyList<PortDto> Items { get; set; } = new PortDto[0];
         }
 
-        /// <summary>result of a `ports` command.</summary>
+        /// <summary>result of a `get_ports` command.</summary>
         public sealed class PortsResultDto
         {
             [JsonPropertyName("items")]
@@ -465,7 +465,7 @@ namespace SimNest.Core.Hub
             public IReadOnlyList<NumberResultDto> Items { get; set; } = new NumberResultDto[0];
         }
 
-        /// <summary>result of a `toggle_port_enabled` command.</summary>
+        /// <summary>result of a `set_port_enabled` command.</summary>
         public sealed class PortEnabledResultDto
         {
             [JsonPropertyName("com")]
