@@ -187,7 +187,7 @@ namespace SimNest.App.Forms
             {
                 if (InvokeRequired)
                 {
-                    BeginInvoke((Delegate)action);
+                    BeginInvoke(action);
                 }
                 else
                 {
@@ -1229,7 +1229,7 @@ namespace SimNest.App.Forms
             table.Controls.Add(Row(Caption("更新地址 / update url:"), _cfgUpdateUrl));
             table.Controls.Add(Row(Button("保存 / Save", SaveConfigFromUi),
                 Button("打开配置目录 / Open folder", () => OpenFolder(_agent.Config.DataDir))));
-            table.Controls.Add(Caption("配置文件:" + _store.Path_));
+            table.Controls.Add(Caption("配置文件:" + _store.FilePath));
             table.Controls.Add(Caption("保存后 Hub 连接会按新配置重连;provider 与串口参数需要重启客户端才完全生效。"));
 
             page.Controls.Add(table);

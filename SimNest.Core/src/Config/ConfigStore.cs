@@ -47,7 +47,7 @@ namespace SimNest.Core.Config
             _log = log;
         }
 
-        public string Path_ => _path;
+        public string FilePath => _path;
 
         public static string DefaultDataDir()
         {

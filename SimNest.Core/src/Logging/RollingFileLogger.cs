@@ -67,7 +67,7 @@ namespace SimNest.Core.Logging
         public long MaxBytes { get; }
         public int KeepFiles { get; }
         public int RingSize { get; }
-        public string Directory_ => _dir;
+        public string DirectoryPath => _dir;
 
         /// <summary>Raised once per written entry, after the file append, always outside the file lock.</summary>
         public event EventHandler<LogEntry>? EntryWritten;

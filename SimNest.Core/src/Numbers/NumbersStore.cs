@@ -73,7 +73,7 @@ namespace SimNest.Core.Numbers
             _log = log;
         }
 
-        public string? Path_ => _path;
+        public string? FilePath => _path;
 
         /// <summary>The numbering key: digits only, last 10 when longer.</summary>
         public static string PhoneKey(string? msisdn)

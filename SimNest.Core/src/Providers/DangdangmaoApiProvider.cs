@@ -443,10 +443,10 @@ namespace SimNest.Core.Providers
 
             // Only the part after the first slash is read. For example, '18/25' gives 25 and
             // '18/40' gives null, while '25dBm' or '-5' gives null.
-            var slash = text.Split('/');
-            if (slash.Length >= 2 && Digits.IsMatch(slash[1].Trim()))
+            var parts = text.Split('/');
+            if (parts.Length >= 2 && Digits.IsMatch(parts[1].Trim()))
             {
-                var number = int.Parse(slash[1].Trim(), System.Globalization.CultureInfo.InvariantCulture);
+                var number = int.Parse(parts[1].Trim(), System.Globalization.CultureInfo.InvariantCulture);
                 return number >= 0 && number <= 31 ? (int?)number : null;
             }
 

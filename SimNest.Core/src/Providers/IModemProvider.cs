@@ -15,7 +15,7 @@ namespace SimNest.Core.Providers
     /// </summary>
     public interface IModemProvider : IDisposable
     {
-        /// <summary>"nb" 或 "serial-at"。</summary>
+        /// <summary>"serial_at" 或 "dangdangmao_api"。</summary>
         string Name { get; }
 
         /// <summary>这次会话实际探到的能力。</summary>
