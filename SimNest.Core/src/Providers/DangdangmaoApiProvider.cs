@@ -105,14 +105,14 @@ namespace SimNest.Core.Providers
                     Index = ComName.Index(com),
                     Status = IsOnlineState(state) ? "online" : state.Length > 0 ? "error" : "offline",
                     Signal = ParseSignal(Text(item, "Signal")),
-                    Iccid = Null(Text(item, "ICCID")),
-                    Imsi = Null(Text(item, "IMSI")),
-                    Msisdn = Null(Text(item, "Phone")),
-                    Imei = Null(Text(item, "IMEI")),
+                    Iccid = NullIfEmpty(Text(item, "ICCID")),
+                    Imsi = NullIfEmpty(Text(item, "IMSI")),
+                    Msisdn = NullIfEmpty(Text(item, "Phone")),
+                    Imei = NullIfEmpty(Text(item, "IMEI")),
                     Carrier = NormalizeCarrier(Text(item, "Operator")),
                     Country = NormalizeCountry(Text(item, "CountryID")),
                     Slot = (Num(Text(item, "Index")) ?? Num(Text(item, "Slot"))) is { } slot ? (int)slot : (int?)null,
-                    ModuleModel = Null(Text(item, "Model")),
+                    ModuleModel = NullIfEmpty(Text(item, "Model")),
                     StateText = state.Length > 0 ? state : "unknown"
                 });
             }
@@ -165,10 +165,10 @@ namespace SimNest.Core.Providers
                 {
                     Ref = "ddm:" + smsID.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     Com = ComName.Normalize(Text(item, "Port")),
-                    Iccid = Null(Text(item, "ICCID")),
-                    Imsi = Null(Text(item, "IMSI")),
-                    Msisdn = Null(Text(item, "Phone")),
-                    Sender = Null(Text(item, "From")),
+                    Iccid = NullIfEmpty(Text(item, "ICCID")),
+                    Imsi = NullIfEmpty(Text(item, "IMSI")),
+                    Msisdn = NullIfEmpty(Text(item, "Phone")),
+                    Sender = NullIfEmpty(Text(item, "From")),
                     Body = Text(item, "Message").Length > 0 ? Text(item, "Message") : Text(item, "Content"),
                     ReceivedAt = ToIso(Text(item, "Time"))
                 });
@@ -218,7 +218,7 @@ namespace SimNest.Core.Providers
             return new SendResult
             {
                 Com = port,
-                ProviderRef = Null(Text(data, "ID")) ?? Null(Text(data, "SmsID")) ?? Null(Text(data, "StartID")),
+                ProviderRef = NullIfEmpty(Text(data, "ID")) ?? NullIfEmpty(Text(data, "SmsID")) ?? NullIfEmpty(Text(data, "StartID")),
                 Segments = 1,
                 Message = Text(data, "Msg").Length > 0 ? Text(data, "Msg") : "OK"
             };
@@ -377,7 +377,7 @@ namespace SimNest.Core.Providers
             return text.Trim();
         }
 
-        private static string? Null(string value)
+        private static string? NullIfEmpty(string value)
         {
             return value.Length == 0 ? null : value;
         }
